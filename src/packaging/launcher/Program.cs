@@ -72,7 +72,7 @@ internal static class Program
                     Thread.Sleep(500);
                 }
 
-                MessageBox.Show("A Mimeria foi iniciada, mas o runtime local não respondeu a tempo em http://127.0.0.1:3020.", "Mimeria", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show("A Mimeria foi iniciada, mas o runtime local não respondeu a tempo em " + AppUrl + ".", "Mimeria", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception ex)
             {
